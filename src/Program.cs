@@ -36,8 +36,9 @@ namespace SQLCDCIDLoader
             }
             catch (Exception ex)
             {
-                // Failures are logged here and not rethrown.
+                // Failures are logged here and not rethrown; exit code 1 tells the job step it failed.
                 _logtable1.LogException(ex);
+                Environment.ExitCode = 1;
             }
         }
     }
@@ -190,15 +191,16 @@ namespace SQLCDCIDLoader
 
                 string newmaxlsn = _srccon.fn_ExecuteScalor(os_maxlsnquery);
 
-                // The lower bound is the last stored LSN for this capture instance. If none is
-                // stored but changes exist, the capture instance's minimum LSN is used. The strict
-                // '>' means a change at exactly the stored LSN is not applied again.
+                // The lower bound is the last stored LSN for this job and capture instance. If none
+                // is stored but changes exist, the capture instance's minimum LSN is used. The net
+                // changes are read from the LSN after it, so a change at exactly the stored LSN is
+                // neither applied again nor netted with later changes to the same row.
                 // ColumnsUpdated lists the captured columns whose bit is set in the update mask.
                 _idquery = @" DECLARE @lastMaxLsn BINARY(10), @newmaxlsn  BINARY(10) " +
                           @"SELECT @newmaxlsn = MAX(__$start_lsn) from cdc." + fn_quotename(srctable.Replace(".", "_") + "_CT") + @" " +
                           @" SELECT	top 1 @lastMaxLsn=CONVERT(BINARY(10), srclaststartlsn, 1) " +
                           @"FROM   sqlcdcapp.sqlcdcapp.idload " +
-                          @" WHERE  captureinstance = '" + fn_quote(lastlsn) + @"' " +
+                          @" WHERE  captureinstance = '" + fn_quote(lastlsn) + @"' AND SQLJobID = @SQLJobID " +
                           @"ORDER  BY srclastsyncdate DESC " +
                           @"if(@lastMaxLsn is NULL and @newmaxlsn is not NULL) " +
                           @" begin " +
@@ -207,10 +209,10 @@ namespace SQLCDCIDLoader
                           @" , CASE cte.__$Operation When 1 THEN 'DELETE' WHEN  2 THEN 'INSERT' WHEN 3 THEN 'UPDATE BEFORE' " +
                           @"  WHEN 4 THEN 'UPDATE AFTER' END AS Operation " +
                           @" , Stuff((SELECT    ','+CC.column_name FROM      cdc.captured_columns CC INNER JOIN  cdc.change_tables CT ON CC.[object_id] = CT.[object_id] WHERE     capture_instance = '" + fn_quote(lastlsn) + @"'  AND sys.fn_cdc_is_bit_set(CC.column_ordinal, cte.__$update_mask) = 1 FOR XML PATH('')),1,1,'') As ColumnsUpdated " +
-                          @" from cdc." + fn_quotename("fn_cdc_get_net_changes_" + srctable.Replace(".", "_")) + @"(@lastMaxLsn,@newmaxlsn ,'all with mask') cte " +
+                          @" from cdc." + fn_quotename("fn_cdc_get_net_changes_" + srctable.Replace(".", "_")) + @"(CASE WHEN @lastMaxLsn < @newmaxlsn THEN sys.fn_cdc_increment_lsn(@lastMaxLsn) ELSE @lastMaxLsn END,@newmaxlsn ,'all with mask') cte " +
                           @" where cte.__$start_lsn> @lastMaxLsn and cte.__$start_lsn < = @newmaxlsn";
 
-                DataTable dt1 = _srccon.fn_ExecuteTable(_idquery);
+                DataTable dt1 = _srccon.fn_ExecuteTable(_idquery, new SqlParameter("@SQLJobID", SQLJobID));
 
 
                 // srctable must be schema.table and contain a dot. The split uses the first dot,
@@ -325,9 +327,10 @@ namespace SQLCDCIDLoader
                                                 + " Select " + indentKeyCols + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
                         string colsupdated = "";
+                        // The union of every row's updated columns, each named once.
                         foreach (DataRow row in dtupdate.Rows)
                         {
-                            colsupdated = row["ColumnsUpdated"].ToString();
+                            colsupdated = string.Join(",", (colsupdated + "," + row["ColumnsUpdated"]).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Distinct());
                         }
 
                         _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
@@ -401,8 +404,9 @@ namespace SQLCDCIDLoader
             }
             catch (Exception ex)
             {
-                // Exceptions are logged and not rethrown.
+                // Exceptions are logged and not rethrown; exit code 1 tells the job step it failed.
                 _logtable.LogException(ex);
+                Environment.ExitCode = 1;
             }
         }
     }

@@ -13,12 +13,13 @@ namespace SQLDBManager
         }
 
         // Each call opens its own connection, so one opened inside a TransactionScope enlists in it.
-        public DataTable fn_ExecuteTable(string sql)
+        public DataTable fn_ExecuteTable(string sql, params SqlParameter[] parameters)
         {
             DataTable dt = new DataTable();
             using (SqlConnection con = new SqlConnection(_connectionstring))
             using (SqlDataAdapter da = new SqlDataAdapter(sql, con))
             {
+                da.SelectCommand.Parameters.AddRange(parameters);
                 da.Fill(dt);
             }
             return dt;
