@@ -176,20 +176,20 @@ namespace SQLCDCIDLoader
                 string _srccolumns = "select stuff((select ',cte.'+ name from sys.columns where object_id=object_id('" + fn_quote(fn_quotename(srctable)) + "') order by column_id for xml path('')),1,1,'') ";
                 // Returns the source columns in column_id order, prefixed with the alias, e.g.
                 // "cte.Id,cte.Name". STUFF removes the leading comma.
-                string _srccolumnsupdated = _srccon.fn_ExecuteScalor(_srccolumns);
+                string _srccolumnlist = _srccon.fn_ExecuteScalor(_srccolumns);
 
-                string _lastsyncdate = "Select captureinstance,CONVERT(BINARY(10), srclaststartlsn, 1) from "
+                string _captureinstancequery = "Select captureinstance,CONVERT(BINARY(10), srclaststartlsn, 1) from "
                                             + " sqlcdcapp.sqlcdcapp.IDLoad where SQLJobID='" + fn_quote(SQLJobID) + "' order by srclastsyncdate desc";
-                DataTable dt = _srccon.fn_ExecuteTable(_lastsyncdate);
+                DataTable dt = _srccon.fn_ExecuteTable(_captureinstancequery);
                 // Holds the captureinstance value of this job's most recent IDLoad row, or null if
                 // there is none.
-                string lastlsn = dt.AsEnumerable().Select(s => s.Field<string>("captureinstance")).FirstOrDefault();
+                string captureinstance = dt.AsEnumerable().Select(s => s.Field<string>("captureinstance")).FirstOrDefault();
 
                 // The change table is named from srctable with dots turned into underscores, e.g.
                 // dbo.Orders gives cdc.[dbo_Orders_CT].
-                string os_maxlsnquery = "Select UPPER(sys.fn_varbintohexstr(MAX(__$start_lsn))) FROM cdc." + fn_quotename(srctable.Replace(".", "_") + "_CT");
+                string maxlsnquery = "Select UPPER(sys.fn_varbintohexstr(MAX(__$start_lsn))) FROM cdc." + fn_quotename(srctable.Replace(".", "_") + "_CT");
 
-                string newmaxlsn = _srccon.fn_ExecuteScalor(os_maxlsnquery);
+                string newmaxlsn = _srccon.fn_ExecuteScalor(maxlsnquery);
 
                 // The lower bound is the last stored LSN for this job and capture instance. If none
                 // is stored but changes exist, the capture instance's minimum LSN is used. The net
@@ -200,15 +200,15 @@ namespace SQLCDCIDLoader
                           @"SELECT @newmaxlsn = MAX(__$start_lsn) from cdc." + fn_quotename(srctable.Replace(".", "_") + "_CT") + @" " +
                           @" SELECT	top 1 @lastMaxLsn=CONVERT(BINARY(10), srclaststartlsn, 1) " +
                           @"FROM   sqlcdcapp.sqlcdcapp.idload " +
-                          @" WHERE  captureinstance = '" + fn_quote(lastlsn) + @"' AND SQLJobID = @SQLJobID " +
+                          @" WHERE  captureinstance = '" + fn_quote(captureinstance) + @"' AND SQLJobID = @SQLJobID " +
                           @"ORDER  BY srclastsyncdate DESC " +
                           @"if(@lastMaxLsn is NULL and @newmaxlsn is not NULL) " +
                           @" begin " +
-                          @"set @lastMaxLsn = sys.fn_cdc_get_min_lsn('" + fn_quote(lastlsn) + @"') end " +
-                          @" select " + _srccolumnsupdated +
+                          @"set @lastMaxLsn = sys.fn_cdc_get_min_lsn('" + fn_quote(captureinstance) + @"') end " +
+                          @" select " + _srccolumnlist +
                           @" , CASE cte.__$Operation When 1 THEN 'DELETE' WHEN  2 THEN 'INSERT' WHEN 3 THEN 'UPDATE BEFORE' " +
                           @"  WHEN 4 THEN 'UPDATE AFTER' END AS Operation " +
-                          @" , Stuff((SELECT    ','+CC.column_name FROM      cdc.captured_columns CC INNER JOIN  cdc.change_tables CT ON CC.[object_id] = CT.[object_id] WHERE     capture_instance = '" + fn_quote(lastlsn) + @"'  AND sys.fn_cdc_is_bit_set(CC.column_ordinal, cte.__$update_mask) = 1 FOR XML PATH('')),1,1,'') As ColumnsUpdated " +
+                          @" , Stuff((SELECT    ','+CC.column_name FROM      cdc.captured_columns CC INNER JOIN  cdc.change_tables CT ON CC.[object_id] = CT.[object_id] WHERE     capture_instance = '" + fn_quote(captureinstance) + @"'  AND sys.fn_cdc_is_bit_set(CC.column_ordinal, cte.__$update_mask) = 1 FOR XML PATH('')),1,1,'') As ColumnsUpdated " +
                           @" from cdc." + fn_quotename("fn_cdc_get_net_changes_" + srctable.Replace(".", "_")) + @"(CASE WHEN @lastMaxLsn < @newmaxlsn THEN sys.fn_cdc_increment_lsn(@lastMaxLsn) ELSE @lastMaxLsn END,@newmaxlsn ,'all with mask') cte " +
                           @" where cte.__$start_lsn> @lastMaxLsn and cte.__$start_lsn < = @newmaxlsn";
 
@@ -392,7 +392,7 @@ namespace SQLCDCIDLoader
                     // login, job id, then the insert, delete and update counts. It must match
                     // IDLoad's column order. A row is written on every run, even when nothing
                     // changed.
-                    string upidload = "INSERT INTO sqlcdcapp.sqlcdcapp.IDLoad VALUES('" + fn_quote(lastlsn) + "','"
+                    string upidload = "INSERT INTO sqlcdcapp.sqlcdcapp.IDLoad VALUES('" + fn_quote(captureinstance) + "','"
                                     + fn_quote(newmaxlsn) + "', Getdate(),suser_name(),'" + fn_quote(SQLJobID) + "'," + dtinsert.Rows.Count + "," + dtdelete.Rows.Count + "," + dtupdate.Rows.Count + ")";
                     _srccon.fn_ExecuteQuery(upidload);
                     _logtable.LogMessage("Meta tables updated.");
