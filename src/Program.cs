@@ -212,7 +212,7 @@ namespace SQLCDCIDLoader
                           @" from cdc." + fn_quotename("fn_cdc_get_net_changes_" + srctable.Replace(".", "_")) + @"(CASE WHEN @lastMaxLsn < @newmaxlsn THEN sys.fn_cdc_increment_lsn(@lastMaxLsn) ELSE @lastMaxLsn END,@newmaxlsn ,'all with mask') cte " +
                           @" where cte.__$start_lsn> @lastMaxLsn and cte.__$start_lsn < = @newmaxlsn";
 
-                DataTable dt1 = _srccon.fn_ExecuteTable(_idquery, new SqlParameter("@SQLJobID", SQLJobID));
+                DataTable dtchanges = _srccon.fn_ExecuteTable(_idquery, new SqlParameter("@SQLJobID", SQLJobID));
 
 
                 // srctable must be schema.table and contain a dot. The split uses the first dot,
@@ -222,12 +222,12 @@ namespace SQLCDCIDLoader
                          + " AND table_name = '" + fn_quote(srctable.Substring(srctable.IndexOf(".") + 1)) + "'"
                          + " and TABLE_SCHEMA ='" + fn_quote(srctable.Substring(0, srctable.IndexOf("."))) + "'";
 
-                DataTable dt2 = _srccon.fn_ExecuteTable(_idquery);
+                DataTable dtkeycols = _srccon.fn_ExecuteTable(_idquery);
 
 
                 // Comma-separated primary key column names, e.g. "OrderId,LineNo". The delete and
                 // update paths need at least one key column.
-                string indentKeyCols = string.Join(",", dt2.Rows.OfType<DataRow>().Select(r => r[0]));
+                string primaryKeyCols = string.Join(",", dtkeycols.Rows.OfType<DataRow>().Select(r => r[0]));
 
                 // The bulk copy connections are opened inside this scope, so they enlist in its
                 // transaction. If anything throws before Complete, the scope rolls back the
@@ -236,7 +236,7 @@ namespace SQLCDCIDLoader
                 {
                     // These string values must match the text produced by the CASE expression in
                     // the change query.
-                    var ncps = from myRow in dt1.AsEnumerable()
+                    var ncps = from myRow in dtchanges.AsEnumerable()
                                where myRow.Field<string>("Operation") == "INSERT"
                                select myRow;
 
@@ -264,14 +264,14 @@ namespace SQLCDCIDLoader
                         }
                     }
                     _logtable.LogMessage(dtinsert.Rows.Count.ToString() + " rows inserted in table " + desttable);
-                    var ncpsdel = from myRow in dt1.AsEnumerable()
+                    var ncpsdel = from myRow in dtchanges.AsEnumerable()
                                   where myRow.Field<string>("Operation") == "DELETE"
                                   select myRow;
 
                     if (ncpsdel.Count() > 0)
                     {
                         // Inserting keys of deleted records in temp table
-                        dtdelete = ncpsdel.AsDataView().ToTable(false, indentKeyCols.Split(','));
+                        dtdelete = ncpsdel.AsDataView().ToTable(false, primaryKeyCols.Split(','));
                         // The staging name comes from the table part of desttable, e.g. dbo.Orders
                         // gives [sqlcdctmp_Orders]. The delete and update paths share this name,
                         // so each one drops the table before creating it.
@@ -279,7 +279,7 @@ namespace SQLCDCIDLoader
                         // "where 1=2" copies the column definitions of the selected columns
                         // without copying any rows.
                         string _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
-                                                + " Select " + indentKeyCols + " into " + _tmptable + " FROM "
+                                                + " Select " + primaryKeyCols + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
                         _despcon.fn_ExecuteQuery(_tmptablequery);
 
@@ -300,22 +300,22 @@ namespace SQLCDCIDLoader
                         }
 
                         // Deleting records in destination table
-                        string deletejoinstr = "";
-                        foreach (DataRow drow in dt2.Rows)
+                        string keyjoinstr = "";
+                        foreach (DataRow drow in dtkeycols.Rows)
                         {
                             // Builds the key join, e.g. keys Id and LineNo give "dt.Id = tmpdt.Id
                             // and dt.LineNo = tmpdt.LineNo and ". The trailing "and" is cut below.
-                            deletejoinstr = deletejoinstr + "dt." + drow[0].ToString() + " = tmpdt." + drow[0] + " and ";
+                            keyjoinstr = keyjoinstr + "dt." + drow[0].ToString() + " = tmpdt." + drow[0] + " and ";
                         }
-                        string _idload = " Delete dt from " + fn_quotename(desttable) + " dt join " + _tmptable + " tmpdt ON "
-                                        + deletejoinstr.Substring(0, deletejoinstr.LastIndexOf("and"));
-                        _despcon.fn_ExecuteQuery(_idload);
+                        string _deletequery = " Delete dt from " + fn_quotename(desttable) + " dt join " + _tmptable + " tmpdt ON "
+                                        + keyjoinstr.Substring(0, keyjoinstr.LastIndexOf("and"));
+                        _despcon.fn_ExecuteQuery(_deletequery);
 
                         // Droping tmptable
                         _despcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
                     }
                     _logtable.LogMessage(dtdelete.Rows.Count.ToString() + " rows deleted from table " + desttable);
-                    var ncpsupdated = from myRow in dt1.AsEnumerable()
+                    var ncpsupdated = from myRow in dtchanges.AsEnumerable()
                                       where myRow.Field<string>("Operation") == "UPDATE AFTER"
                                       select myRow;
 
@@ -324,7 +324,7 @@ namespace SQLCDCIDLoader
                     {
                         string _tmptable = fn_quotename("sqlcdctmp_" + desttable.Substring(desttable.IndexOf(".") + 1));
                         string _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
-                                                + " Select " + indentKeyCols + " into " + _tmptable + " FROM "
+                                                + " Select " + primaryKeyCols + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
                         string colsupdated = "";
                         // The union of every row's updated columns, each named once.
@@ -334,13 +334,13 @@ namespace SQLCDCIDLoader
                         }
 
                         _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
-                                                + " Select " + indentKeyCols + "," + colsupdated + " into " + _tmptable + " FROM "
+                                                + " Select " + primaryKeyCols + "," + colsupdated + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
                         _despcon.fn_ExecuteQuery(_tmptablequery);
 
                         // Projects the key columns plus the updated columns. Each name must exist
-                        // as a column in dt1.
-                        dtupdate = ncpsupdated.AsDataView().ToTable(false, (indentKeyCols + "," + colsupdated).Split(','));
+                        // as a column in dtchanges.
+                        dtupdate = ncpsupdated.AsDataView().ToTable(false, (primaryKeyCols + "," + colsupdated).Split(','));
 
                         using (SqlConnection con = new SqlConnection(DestConnectionString))
                         {
@@ -368,13 +368,13 @@ namespace SQLCDCIDLoader
                             // dt.Qty = tmpdt.Qty , ". The last comma is cut below.
                             updatestr = updatestr + " dt." + column_name + " =  tmpdt." + column_name + " , ";
                         }
-                        string deletejoinstr = "";
-                        foreach (DataRow drow in dt2.Rows)
+                        string keyjoinstr = "";
+                        foreach (DataRow drow in dtkeycols.Rows)
                         {
-                            deletejoinstr = deletejoinstr + "dt." + drow[0].ToString() + " = tmpdt." + drow[0] + " and ";
+                            keyjoinstr = keyjoinstr + "dt." + drow[0].ToString() + " = tmpdt." + drow[0] + " and ";
                         }
                         final_stmt = final_stmt + updatestr.Substring(0, updatestr.LastIndexOf(',')) + " FROM " + fn_quotename(desttable) + " dt JOIN " + _tmptable + " tmpdt ON "
-                                + deletejoinstr.Substring(0, deletejoinstr.LastIndexOf("and"));
+                                + keyjoinstr.Substring(0, keyjoinstr.LastIndexOf("and"));
 
                         _despcon.fn_ExecuteQuery(final_stmt);
                         _despcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
