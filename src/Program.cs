@@ -114,8 +114,8 @@ namespace SQLCDCIDLoader
                      _connstr = @"Initial Catalog=master;Data Source=" + srcserver + ";user id=" + userid + ";password=" + epwd;
                 }
                 
-                QueryExecution _toscon = new QueryExecution(_connstr);
-                DataTable dt = _toscon.fn_ExecuteTable(_sql);
+                QueryExecution _mastercon = new QueryExecution(_connstr);
+                DataTable dt = _mastercon.fn_ExecuteTable(_sql);
                 // Only the first matching row is read. With no enabled row, the names stay null
                 // and cnid stays 0.
                 srcdb = dt.AsEnumerable().Select(s => s.Field<string>("srcdb")).FirstOrDefault();
@@ -170,7 +170,7 @@ namespace SQLCDCIDLoader
                 string _idquery = "";
                 DataTable dtinsert = new DataTable(), dtdelete = new DataTable(), dtupdate = new DataTable();
                 QueryExecution _srccon = new QueryExecution(SourceConnectionString);
-                QueryExecution _despcon = new QueryExecution(DestConnectionString);
+                QueryExecution _destcon = new QueryExecution(DestConnectionString);
 
                 // Fetch columns used in source query
                 string _srccolumns = "select stuff((select ',cte.'+ name from sys.columns where object_id=object_id('" + fn_quote(fn_quotename(srctable)) + "') order by column_id for xml path('')),1,1,'') ";
@@ -281,7 +281,7 @@ namespace SQLCDCIDLoader
                         string _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
                                                 + " Select " + primaryKeyCols + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
-                        _despcon.fn_ExecuteQuery(_tmptablequery);
+                        _destcon.fn_ExecuteQuery(_tmptablequery);
 
                         using (SqlConnection con = new SqlConnection(DestConnectionString))
                         {
@@ -309,10 +309,10 @@ namespace SQLCDCIDLoader
                         }
                         string _deletequery = " Delete dt from " + fn_quotename(desttable) + " dt join " + _tmptable + " tmpdt ON "
                                         + keyjoinstr.Substring(0, keyjoinstr.LastIndexOf("and"));
-                        _despcon.fn_ExecuteQuery(_deletequery);
+                        _destcon.fn_ExecuteQuery(_deletequery);
 
                         // Droping tmptable
-                        _despcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
+                        _destcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
                     }
                     _logtable.LogMessage(dtdelete.Rows.Count.ToString() + " rows deleted from table " + desttable);
                     var ncpsupdated = from myRow in dtchanges.AsEnumerable()
@@ -336,7 +336,7 @@ namespace SQLCDCIDLoader
                         _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
                                                 + " Select " + primaryKeyCols + "," + colsupdated + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
-                        _despcon.fn_ExecuteQuery(_tmptablequery);
+                        _destcon.fn_ExecuteQuery(_tmptablequery);
 
                         // Projects the key columns plus the updated columns. Each name must exist
                         // as a column in dtchanges.
@@ -376,8 +376,8 @@ namespace SQLCDCIDLoader
                         final_stmt = final_stmt + updatestr.Substring(0, updatestr.LastIndexOf(',')) + " FROM " + fn_quotename(desttable) + " dt JOIN " + _tmptable + " tmpdt ON "
                                 + keyjoinstr.Substring(0, keyjoinstr.LastIndexOf("and"));
 
-                        _despcon.fn_ExecuteQuery(final_stmt);
-                        _despcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
+                        _destcon.fn_ExecuteQuery(final_stmt);
+                        _destcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
                        
 
                     }
