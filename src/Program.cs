@@ -26,18 +26,18 @@ namespace SQLCDCIDLoader
             {
                 System.IO.Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\SQLCDCApp");
             }
-            string _logfile1 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\SQLCDCApp\sqlcdcapp_log.log";
-            LogRoller.LogRoller _logtable1 = new LogRoller.LogRoller(_logfile1);
+            string _logfile = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) + @"\SQLCDCApp\sqlcdcapp_log.log";
+            LogRoller.LogRoller _logroller = new LogRoller.LogRoller(_logfile);
             try
             {
-                _logtable1.LogMessage("Incremental load initiated by SQLJobID " + SQLJobID);
-                SQLCDCDAL _dal = new SQLCDCDAL(SQLJobID, srcserver, userid, epwd, _logfile1);
+                _logroller.LogMessage("Incremental load initiated by SQLJobID " + SQLJobID);
+                SQLCDCDAL _dal = new SQLCDCDAL(SQLJobID, srcserver, userid, epwd, _logfile);
                 _dal.fn_IncrementalDataLoad();
             }
             catch (Exception ex)
             {
                 // Failures are logged here and not rethrown; exit code 1 tells the job step it failed.
-                _logtable1.LogException(ex);
+                _logroller.LogException(ex);
                 Environment.ExitCode = 1;
             }
         }
@@ -56,10 +56,10 @@ namespace SQLCDCIDLoader
         private string srcdb = "";
         private string destdb = "";
         private string _destserver = "";
-        LogRoller.LogRoller _logtable = new LogRoller.LogRoller();
+        LogRoller.LogRoller _logroller = new LogRoller.LogRoller();
         public SQLCDCDAL(string _sqljobid, string _srcserver, string _userid, string _epwd, string _logfile)
         {
-            _logtable.logpath = _logfile;
+            _logroller.logpath = _logfile;
             this.SQLJobID = _sqljobid;
             srcserver = _srcserver;
             userid = _userid;
@@ -166,7 +166,7 @@ namespace SQLCDCIDLoader
             try
             {
 
-                _logtable.LogMessage(srcserver + "." + srcdb + "." + srctable + " => " + _destserver + "." + destdb + "." + desttable);
+                _logroller.LogMessage(srcserver + "." + srcdb + "." + srctable + " => " + _destserver + "." + destdb + "." + desttable);
                 string _idquery = "";
                 DataTable dtinsert = new DataTable(), dtdelete = new DataTable(), dtupdate = new DataTable();
                 QueryExecution _srccon = new QueryExecution(SourceConnectionString);
@@ -263,7 +263,7 @@ namespace SQLCDCIDLoader
                             }
                         }
                     }
-                    _logtable.LogMessage(dtinsert.Rows.Count.ToString() + " rows inserted in table " + desttable);
+                    _logroller.LogMessage(dtinsert.Rows.Count.ToString() + " rows inserted in table " + desttable);
                     var ncpsdel = from myRow in dtchanges.AsEnumerable()
                                   where myRow.Field<string>("Operation") == "DELETE"
                                   select myRow;
@@ -314,7 +314,7 @@ namespace SQLCDCIDLoader
                         // Droping tmptable
                         _destcon.fn_ExecuteQuery(@"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END ");
                     }
-                    _logtable.LogMessage(dtdelete.Rows.Count.ToString() + " rows deleted from table " + desttable);
+                    _logroller.LogMessage(dtdelete.Rows.Count.ToString() + " rows deleted from table " + desttable);
                     var ncpsupdated = from myRow in dtchanges.AsEnumerable()
                                       where myRow.Field<string>("Operation") == "UPDATE AFTER"
                                       select myRow;
@@ -381,7 +381,7 @@ namespace SQLCDCIDLoader
                        
 
                     }
-                    _logtable.LogMessage(dtupdate.Rows.Count.ToString() + " rows updated in table " + desttable);
+                    _logroller.LogMessage(dtupdate.Rows.Count.ToString() + " rows updated in table " + desttable);
                     // DBNull.Value.ToString() returns an empty string, so newmaxlsn stays empty
                     // here.
                     if (String.IsNullOrEmpty(newmaxlsn))
@@ -395,17 +395,17 @@ namespace SQLCDCIDLoader
                     string upidload = "INSERT INTO sqlcdcapp.sqlcdcapp.IDLoad VALUES('" + fn_quote(captureinstance) + "','"
                                     + fn_quote(newmaxlsn) + "', Getdate(),suser_name(),'" + fn_quote(SQLJobID) + "'," + dtinsert.Rows.Count + "," + dtdelete.Rows.Count + "," + dtupdate.Rows.Count + ")";
                     _srccon.fn_ExecuteQuery(upidload);
-                    _logtable.LogMessage("Meta tables updated.");
+                    _logroller.LogMessage("Meta tables updated.");
                     // Complete is reached only after the destination changes and the IDLoad row
                     // are written.
                     scope.Complete();
                 }
-                _logtable.LogMessage("Incremental load completed " + srcserver + "." + srcdb + "." + srctable + " => " + _destserver + "." + destdb + "." + desttable);
+                _logroller.LogMessage("Incremental load completed " + srcserver + "." + srcdb + "." + srctable + " => " + _destserver + "." + destdb + "." + desttable);
             }
             catch (Exception ex)
             {
                 // Exceptions are logged and not rethrown; exit code 1 tells the job step it failed.
-                _logtable.LogException(ex);
+                _logroller.LogException(ex);
                 Environment.ExitCode = 1;
             }
         }
