@@ -66,7 +66,7 @@ namespace SQLCDCIDLoader
 
             try
             {
-                if (!string.IsNullOrEmpty(_epwd) || _epwd == "")
+                if (_epwd != null)
                 {
                     epwd = Crypto.Crypto.Decrypt(_epwd, true);
                 }
@@ -323,9 +323,6 @@ namespace SQLCDCIDLoader
                     if (ncpsupdated.Count() > 0)
                     {
                         string _tmptable = fn_quotename("sqlcdctmp_" + desttable.Substring(desttable.IndexOf(".") + 1));
-                        string _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
-                                                + " Select " + primaryKeyCols + " into " + _tmptable + " FROM "
-                                                + fn_quotename(desttable) + " where 1=2 ";
                         string colsupdated = "";
                         // The union of every row's updated columns, each named once.
                         foreach (DataRow row in dtupdate.Rows)
@@ -333,7 +330,7 @@ namespace SQLCDCIDLoader
                             colsupdated = string.Join(",", (colsupdated + "," + row["ColumnsUpdated"]).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Distinct());
                         }
 
-                        _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
+                        string _tmptablequery = @"IF OBJECT_ID('" + fn_quote(_tmptable) + @"') IS NOT NULL BEGIN DROP TABLE " + _tmptable + @" END "
                                                 + " Select " + primaryKeyCols + "," + colsupdated + " into " + _tmptable + " FROM "
                                                 + fn_quotename(desttable) + " where 1=2 ";
                         _destcon.fn_ExecuteQuery(_tmptablequery);
